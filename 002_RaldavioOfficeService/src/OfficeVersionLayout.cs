@@ -164,9 +164,9 @@ static class OfficeVersionLayout
     }
 
     public static string ClientExecutable(string profile) => profile == "staging" ? "RaldavioOfficeStaging.exe" : "RaldavioOffice.exe";
-    public static string ServiceExecutable(string profile) => profile == "staging" ? "CalvoLio.exe" : "RaldavioOfficeService.exe";
+    public static string ServiceExecutable(string profile) => profile == "staging" ? "RaldavioOfficeStagingService.exe" : "RaldavioOfficeService.exe";
     public static string ClientAssembly(string profile) => profile == "staging" ? "RaldavioOfficeStaging.dll" : "RaldavioOffice.dll";
-    public static string ServiceAssembly(string profile) => profile == "staging" ? "CalvoLio.dll" : "RaldavioOfficeService.dll";
+    public static string ServiceAssembly(string profile) => profile == "staging" ? "RaldavioOfficeStagingService.dll" : "RaldavioOfficeService.dll";
     public static string LauncherExecutable(string profile) => profile == "staging" ? "RaldavioOfficeStagingLauncher.exe" : "RaldavioOfficeLauncher.exe";
 
     static void VerifyInventoryFile(string payloadRoot, JsonElement inventory, string relativePath)

@@ -19,7 +19,7 @@ internal static class Updater {
 
     private static string InstallRoot {
         get {
-            var d = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\');
+            var d = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             if (!string.Equals(Path.GetFileName(d), "updater", StringComparison.OrdinalIgnoreCase))
                 return OfficeVersionLayout.InstalledRoot;
             return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
@@ -201,7 +201,7 @@ internal static class Updater {
         try {
             // Refuse anything that is not the updater/ copy this service
             // itself started.
-            if (!string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\'),
+            if (!string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
                     UpdaterDir, StringComparison.OrdinalIgnoreCase)) {
                 Log("apply must run from the updater copy");
                 return 2;
@@ -529,7 +529,7 @@ internal static class Updater {
         _log = Path.Combine(UpdatesDir, "updater.log");
         // Never infer authority from the task arguments alone. The caller must
         // prove it is this machine-context recovery copy and the SYSTEM account.
-        if (!string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\'), UpdaterDir,
+        if (!string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), UpdaterDir,
                 StringComparison.OrdinalIgnoreCase) ||
             WindowsIdentity.GetCurrent().User?.Value != "S-1-5-18" ||
             jobId.Length != 32 || !jobId.All(Uri.IsHexDigit) ||
@@ -541,7 +541,7 @@ internal static class Updater {
         catch { return 2; }
         if (!UpdateBackgroundSessions.IsValidRecoveryIdentity(sid.Value, sessionId)) return 2;
         var session = new BackgroundSession(sid.Value, 0, sessionId, "",
-            JobId: jobId);
+            RecoveryJobId: jobId);
         if (sid.Value == "S-1-5-18")
             session = session with {
                 RecoveryTaskName = UpdateBackgroundSessions.RecoveryTaskName("staging", session),
@@ -682,7 +682,7 @@ internal static class Updater {
             || !UpdateBackgroundSessions.IsValidRecoveryIdentity(sid.Value, sessionId))
             return 2;
         var session = new BackgroundSession(sid.Value, 0, sessionId, "",
-            JobId: jobId);
+            RecoveryJobId: jobId);
         if (sid.Value == "S-1-5-18")
             session = session with {
                 RecoveryTaskName = UpdateBackgroundSessions.RecoveryTaskName("staging", session),
@@ -1058,7 +1058,7 @@ internal static class Updater {
     }
 
     private static void MirrorBin() {
-        var binDir = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\');
+        var binDir = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         if (Directory.Exists(UpdaterDir)) Directory.Delete(UpdaterDir, true);
         Directory.CreateDirectory(UpdaterDir);
         foreach (var dir in Directory.GetDirectories(binDir, "*", SearchOption.AllDirectories))

@@ -36,7 +36,7 @@ internal static class OfficeVersionLayout
     // of an updater or recovery-support working copy, the root above
     // versions/<version>/bin, or bin's parent otherwise:
     //   <install root>\updater\RaldavioOfficeStagingUpdater.exe
-    //   <install root>\bin\IxlaLio.exe
+    //   <install root>\bin\RaldavioOfficeStagingLauncher.exe
     // Any other directory is taken as the root itself.
     public static string ResolveInstallRoot(string baseDirectory)
     {
@@ -280,7 +280,7 @@ internal static class OfficeVersionLayout
         profile == "staging" ? "RaldavioOfficeStagingService.dll" : "RaldavioOfficeService.dll";
 
     public static string LauncherExecutable(string profile) =>
-        profile == "staging" ? "IxlaLio.exe" : "RaldavioOfficeLauncher.exe";
+        profile == "staging" ? "RaldavioOfficeStagingLauncher.exe" : "RaldavioOfficeLauncher.exe";
 
     // Tamper-verifies one runtime file entry: the relative path must resolve
     // inside the version directory, carry a well-formed SHA-256, and match the
