@@ -14,7 +14,9 @@
  * the job: it lasts until the stand-in machine is cleared, not until its last handle closes (an unnamed
  * job is a file removed when its handle closes). A process is active while /proc/PID exists and is not a
  * zombie. As on Windows, children join their parent's job: whenever a job is assigned to or queried, live
- * processes whose parent is a live member are added (a child is only caught while its parent lives).
+ * processes whose parent is a live member are added (a child is only caught while its parent lives). A
+ * child that leads a session of its own does not: that is how the sc.exe and schtasks.exe stand-ins start
+ * what the service manager and Task Scheduler run, which on Windows are never the caller's children.
  * Job times and page faults are not kept (0); TotalTerminatedProcesses (limit violations) is 0.
  * The server argument of the Net functions is ignored (the local machine). CryptProtectData always
  * seals to the machine (as with CRYPTPROTECT_LOCAL_MACHINE); the prompt and flags are ignored.
@@ -156,7 +158,7 @@ BOOL CloseHandle(HANDLE handle)
 
 typedef struct
 {
-    pid_t pid, parent;
+    pid_t pid, parent, session;
     char state;
 } ProcessInfo;
 
@@ -172,11 +174,12 @@ static int read_stat(pid_t pid, ProcessInfo *info)
     fclose(file);
     text[length] = 0;
     char *end = strrchr(text, ')');
-    int parent;
-    if (!end || sscanf(end + 1, " %c %d", &info->state, &parent) != 2)
+    int parent, session;
+    if (!end || sscanf(end + 1, " %c %d %*d %d", &info->state, &parent, &session) != 3)
         return 0;
     info->pid = pid;
     info->parent = parent;
+    info->session = session;
     return 1;
 }
 
@@ -288,7 +291,7 @@ static int job_members(const char *path, Pids *members)
         added = 0;
         for (size_t i = 0; i < count; i++)
         {
-            if (pids_has(members, all[i].pid) || !pids_has(members, all[i].parent))
+            if (pids_has(members, all[i].pid) || !pids_has(members, all[i].parent) || all[i].session == all[i].pid)
                 continue;
             for (size_t j = 0; j < count; j++)
             {

@@ -5,7 +5,8 @@ namespace Raldavio.Office.Service.Tests;
 
 // An install root laid out in a temporary folder (bin/ with the service and the client, updates/,
 // data/ as the DataRoot) beside a stand-in machine of its own, and the service run from it as a
-// process on the stand-ins in stubs/bin. Disposing stops the services it started and removes both.
+// process on the stand-ins in stubs/bin. Disposing stops the services it started, ends every process
+// that runs from the root (the recovery tasks' and the clients' that the stand-ins started) and removes both.
 public sealed class InstallRoot : IDisposable
 {
     internal const string OfficeKey = @"SOFTWARE\Raldavio Office Staging";
@@ -85,7 +86,8 @@ public sealed class InstallRoot : IDisposable
         return (process.ExitCode, output.Result, error.Result);
     }
 
-    private Process Exec(string file, string[] args)
+    // Starts FILE (a path, or a name on PATH) on this machine with its standard streams piped.
+    public Process Exec(string file, params string[] args)
     {
         var start = new ProcessStartInfo(file)
         {
@@ -125,6 +127,24 @@ public sealed class InstallRoot : IDisposable
                 process.WaitForExit();
             }
             process.Dispose();
+        }
+        foreach (var process in Process.GetProcesses())
+        {
+            using (process)
+            {
+                try
+                {
+                    if (process.MainModule?.FileName.StartsWith(Root + "/", StringComparison.Ordinal) == true)
+                    {
+                        process.Kill(true);
+                        process.WaitForExit();
+                    }
+                }
+                catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception)
+                {
+                    // It has exited, or its image cannot be read.
+                }
+            }
         }
         Directory.Delete(_folder, true);
     }

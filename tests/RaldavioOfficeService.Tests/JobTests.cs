@@ -13,6 +13,11 @@ public class JobTests
 {
     private const string Office = InstallRoot.OfficeKey;
 
+    // NT SERVICE\RaldavioOffice-Staging, as Windows derives a service's SID from its name.
+    private const string OfficeServiceSid = "S-1-5-80-3197975655-504709747-1186150217-3846909739-2808902297";
+
+    private static readonly string[] Services = ["RaldavioOfficeDB-Staging", "RaldavioOffice-Staging"];
+
     private static JsonNode Json(string path) => JsonNode.Parse(File.ReadAllText(path))!;
 
     [Fact]
@@ -38,6 +43,8 @@ public class JobTests
         host.StandardInput.Close();
         Assert.True(host.WaitForExit(30000));
         Assert.Equal(0, host.ExitCode);
+        Assert.Equal("", host.StandardError.ReadToEnd());
+        Assert.Contains($"/inheritance:r /grant:r '*S-1-5-18:(OI)(CI)F' '*{OfficeServiceSid}:(OI)(CI)M'", File.ReadAllText(Path.Combine(root.Machine, "calls.log")));
         Assert.DoesNotContain("dbOwnerPassword-secret", File.ReadAllText(Path.Combine(runtime, "vault", "secrets.bin")));
         Assert.False(File.Exists(Path.Combine(runtime, "secrets.json")));
         Assert.True(File.Exists(Path.Combine(runtime, SecretVault.NoticeFileName)));
@@ -97,11 +104,7 @@ public class JobTests
     {
         using var root = new InstallRoot();
         root.SetValue(Office, "Version", "1.0.0");
-        Directory.CreateDirectory(root["updater"]);
-        foreach (var file in Directory.GetFiles(root["bin"]))
-        {
-            File.Copy(file, root["updater/" + Path.GetFileName(file)]);
-        }
+        Updater(root);
         if (installer == "apps-open")
         {
             File.WriteAllText(Path.Combine(root.Machine, "apps-open"), "");
@@ -118,6 +121,111 @@ public class JobTests
         var last = Json(root["updates/last-update.json"]);
         Assert.Equal((result, "1.1.0"), ((string?)last["result"], (string?)last["version"]));
         Assert.Equal(installer == "apps-open" ? "office-apps-open" : null, (string?)last["reason"]);
+    }
+
+    // A workstation whose apply dies while its installer runs: the SYSTEM guardian that apply started
+    // waits for the installer, rolls back and completes; the user's recovery, run as its watchdog runs
+    // it, brings back the client that apply ended, as that user.
+    [Fact]
+    public void RecoverRollsBackADeadApplyAndBringsTheClientBack()
+    {
+        using var root = new InstallRoot();
+        root.SetValue(Office, "Version", "1.0.0");
+        Updater(root);
+        File.SetUnixFileMode(Path.GetDirectoryName(root.Root)!, (UnixFileMode)0b111_101_101);
+        var client = root.Exec("setpriv", "--reuid", "1201", "--regid", "1201", "--clear-groups", root["bin/RaldavioOfficeStaging.exe"]);
+        Until(() => File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_RaldavioOfficeStaging-update-" + client.Id)));
+        Installer(root, "1.0.0", File.ReadAllText(InstallRoot.StandIn("RaldavioOfficeStaging-Setup.exe")));
+        var (sha256, size) = Installer(root, "1.1.0", $"#!/bin/sh\ntouch '{root["updates/started"]}'\nsleep 3\nprintf 1.1.0 > '{root.Key(Office)}/Version'\n");
+
+        var apply = root.Start("updater", "apply", "--parent", int.MaxValue.ToString(), "--version", "1.1.0", "--sha256", sha256, "--size", size.ToString(), "--manual");
+        Until(() => File.Exists(root["updates/started"]));
+        apply.Kill();
+        Until(() => Directory.GetFiles(root["updates/recovery"], "staging-S-1-5-18-*").Length == 0);
+
+        Assert.Equal("1.0.0", root.Value(Office, "Version"));
+        Assert.Contains("background recovery completed", File.ReadAllText(root["updates/updater.log"]));
+        var arguments = Arguments(root, "RecoveryWatchdog-S-1-5-21-0-0-0-1201-");
+        Assert.Equal(["recover", "S-1-5-21-0-0-0-1201", "1201", "1.1.0"], arguments[..4]);
+        Assert.Equal(0, root.Run("updater", arguments).Code);
+        var back = Assert.Single(UpdateBackgroundSessions.FindCandidates(root["bin/RaldavioOfficeStaging.exe"])!);
+        Assert.Equal("S-1-5-21-0-0-0-1201", back.Sid);
+        Assert.NotEqual(client.Id, back.ProcessId);
+        Assert.Empty(Directory.GetFiles(root["updates/recovery"]));
+        Assert.Empty(Directory.GetFiles(Path.Combine(root.Machine, "tasks"), "*.xml"));
+    }
+
+    // An apply whose rollback failed too leaves the guardian waiting; once the cause is gone, the
+    // operator's retry-rollback, with the guardian's arguments, rolls back and retires the recovery.
+    [Fact]
+    public void RetryRollbackFinishesARollbackThatFailed()
+    {
+        using var root = new InstallRoot();
+        root.SetValue(Office, "Version", "1.0.0");
+        Updater(root);
+        var standIn = File.ReadAllText(InstallRoot.StandIn("RaldavioOfficeStaging-Setup.exe"));
+        Installer(root, "1.0.0", standIn);
+        var (sha256, size) = Installer(root, "1.1.0", standIn);
+        File.WriteAllText(Path.Combine(root.Machine, "install-fails"), "");
+        Assert.Equal(5, root.Run("updater", "apply", "--parent", int.MaxValue.ToString(), "--version", "1.1.0", "--sha256", sha256, "--size", size.ToString()).Code);
+        Assert.Contains("application rollback incomplete", File.ReadAllText(root["updates/updater.log"]));
+        File.Delete(Path.Combine(root.Machine, "install-fails"));
+
+        var (code, _, _) = root.Run("updater", ["retry-rollback", .. Arguments(root, "Recovery-S-1-5-18-0-")[1..]]);
+
+        Assert.Equal(0, code);
+        Assert.Equal("1.0.0", root.Value(Office, "Version"));
+        Assert.Empty(Directory.GetFiles(root["updates/recovery"]));
+        Assert.Empty(Directory.GetFiles(Path.Combine(root.Machine, "tasks"), "*.xml"));
+    }
+
+    // Recovery runs only as SYSTEM, from the updater copy, for an identity that it can recover: anything
+    // else is refused before any record is read (with no record, recover exits 0 and retry-rollback 8).
+    [Theory]
+    [InlineData("bin", "recover", "S-1-5-18", 0, false)]
+    [InlineData("updater", "recover", "S-1-5-18", 0, true)]
+    [InlineData("updater", "recover", "S-1-5-18", 1, false)]
+    [InlineData("updater", "retry-rollback", "S-1-5-21-0-0-0-1201", 1201, false)]
+    public void RecoveryRefusesWhatItCannotProve(string folder, string command, string sid, int session, bool asUser)
+    {
+        using var root = new InstallRoot();
+        Updater(root);
+        File.SetUnixFileMode(Path.GetDirectoryName(root.Root)!, (UnixFileMode)0b111_101_101);
+        string[] args = [command, sid, session.ToString(), "1.1.0", new string('a', 64), "1", "1.0.0", new string('b', 64), "1", new string('c', 32), "1"];
+
+        var run = asUser
+            ? root.Exec("setpriv", ["--reuid", "1201", "--regid", "1201", "--clear-groups", root[folder + "/RaldavioOfficeStagingService.exe"], .. args])
+            : root.Start(folder, args);
+
+        Assert.True(run.WaitForExit(60000));
+        Assert.Equal(2, run.ExitCode);
+    }
+
+    // The installed bin mirrored to updater/, as update hands over to apply.
+    private static void Updater(InstallRoot root)
+    {
+        Directory.CreateDirectory(root["updater"]);
+        foreach (var file in Directory.GetFiles(root["bin"]))
+        {
+            File.Copy(file, root["updater/" + Path.GetFileName(file)]);
+        }
+    }
+
+    // The arguments of the one task whose name starts with NAME.
+    private static string[] Arguments(InstallRoot root, string name)
+    {
+        var task = XDocument.Load(Assert.Single(Directory.GetFiles(Path.Combine(root.Machine, "tasks"), $"Raldavio Office Staging%5C{name}*.xml")));
+        return task.Descendants(XNamespace.Get("http://schemas.microsoft.com/windows/2004/02/mit/task") + "Arguments").Single().Value.Split(' ');
+    }
+
+    private static void Until(Func<bool> done)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(clock.Elapsed < TimeSpan.FromMinutes(2), "timed out");
+            Thread.Sleep(200);
+        }
     }
 
     private static (string Sha256, long Size) Installer(InstallRoot root, string version, string text)
@@ -152,6 +260,27 @@ public class JobTests
         Assert.Equal(root["bin/RaldavioOfficeStagingService.exe"], task.Descendants(ns + "Command").Single().Value);
         Assert.Equal("update", task.Descendants(ns + "Arguments").Single().Value);
         Assert.Equal(wakeToRun, task.Descendants(ns + "WakeToRun").Single().Value);
+    }
+
+    // Users may start both services, the office service its database; a second run changes neither.
+    [Fact]
+    public void GrantStartRightsAddsStartOnce()
+    {
+        using var root = new InstallRoot();
+        foreach (var service in Services)
+        {
+            Directory.CreateDirectory(root.Key(InstallRoot.ServicesKey + "\\" + service));
+        }
+
+        Assert.Equal(0, root.Run("bin", "grant-start-rights").Code);
+        var granted = Services.Select(service => root.Tool("sc.exe", "sdshow", service).Output.Trim()).ToArray();
+        var again = root.Run("bin", "grant-start-rights");
+        Assert.Equal((0, ""), (again.Code, again.Error));
+
+        Assert.All(granted, sddl => Assert.Contains("(A;;CCLCSWLOCRRCRP;;;IU)", sddl));
+        Assert.EndsWith($"(A;;LCRP;;;{OfficeServiceSid})", granted[0]);
+        Assert.DoesNotContain("S-1-5-80-", granted[1]);
+        Assert.Equal(granted, Services.Select(service => root.Tool("sc.exe", "sdshow", service).Output.Trim()));
     }
 
     [Theory]
