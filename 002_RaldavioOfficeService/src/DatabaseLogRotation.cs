@@ -92,11 +92,15 @@ internal static class DatabaseLogRotation
             }
             // The block begins with a newline so it never joins a last line that lacks one. All
             // six lines are written even when only one setting differs.
-            File.AppendAllText(
-                config,
-                Environment.NewLine + Heading + Environment.NewLine
-                    + string.Join(Environment.NewLine, Settings) + Environment.NewLine,
-                new UTF8Encoding(false));
+            try
+            {
+                File.AppendAllText(
+                    config,
+                    Environment.NewLine + Heading + Environment.NewLine
+                        + string.Join(Environment.NewLine, Settings) + Environment.NewLine,
+                    new UTF8Encoding(false));
+            }
+            catch (UnauthorizedAccessException) { return Outcome.Failed; }
             return Outcome.Applied;
         }
         catch (UnauthorizedAccessException) { return Outcome.Closed; }

@@ -31,7 +31,7 @@ internal static class ManualUpdateRequest
             }
             var notBefore = NotBefore(json);
             var reference = notBefore is not null && notBefore.Value > requestedAt ? notBefore.Value : requestedAt;
-            if (requestedAt > now.AddMinutes(1) || now - reference > Fresh)
+            if (requestedAt > now.AddMinutes(1) || notBefore > now || now - reference > Fresh)
             {
                 return false;
             }

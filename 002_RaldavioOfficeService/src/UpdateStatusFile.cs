@@ -34,7 +34,7 @@ internal static class UpdateStatusFile
     /// first three blocked nights are waiting normally; the fourth notice remains until the update is actually installed.
     /// The default week is ten nights and duration overrides may be longer, so the threshold is count-based.
     internal static string? NoticeFor(int nights)
-        => nights >= 3 ? "close-office-apps" : null;
+        => nights > NoticeAfterNights ? "close-office-apps" : null;
 
     /// Builds the whole status. The check identifier is present exactly when a manual check produced the entry; everything
     /// else carries JSON null.

@@ -52,6 +52,7 @@ public class ManualUpdateRequestTests
     {
         Assert.True(ManualUpdateRequest.IsValid(Request(requestedMinutesAgo: 30, notBeforeMinutesAgo: 5), Now, out _));
         Assert.False(ManualUpdateRequest.IsValid(Request(requestedMinutesAgo: 30, notBeforeMinutesAgo: 40), Now, out _));
+        Assert.False(ManualUpdateRequest.IsValid(Request(notBeforeMinutesAgo: -5), Now, out _));
     }
 
     [Fact]

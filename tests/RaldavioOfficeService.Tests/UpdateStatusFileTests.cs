@@ -15,8 +15,8 @@ public class UpdateStatusFileTests
     }
 
     [Theory]
-    [InlineData(2, null)]
-    [InlineData(3, "close-office-apps")]
+    [InlineData(3, null)]
+    [InlineData(4, "close-office-apps")]
     public void TheNoticeStartsAtTheThresholdNight(int nights, string? notice)
     {
         var status = UpdateStatusFile.Build("blocked", "1.2.3", null, Enumerable.Range(1, nights).Select(day => $"2025-01-{day:00}"), DateTimeOffset.UtcNow);
