@@ -8,6 +8,14 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
+internal sealed record BackgroundSession(string Sid, int ProcessId, int SessionId, string RecoveryTaskName,
+    string RecoveryJobId = "", string RecoveryVersion = "");
+
+internal sealed record BackgroundRecoveryManifest(string Version, string Sha256, long Size, string PreviousVersion,
+    string PreviousSha256, long PreviousSize, string JobId, long UptimeAtPrepareMs);
+
+internal sealed record BackgroundPreparation(bool Ready, IReadOnlyList<BackgroundSession> Sessions);
+
 // The Raldavio clients in the users' sessions during an update: finds them by image and token, talks to
 // them over their update channel, and keeps their protected background recovery: the recovery manifests,
 // waived records and completion receipts under <install root>\updates\recovery, and the scheduled tasks

@@ -201,11 +201,3 @@ internal static class Uninstall {
         try { SystemTool.Run(file, TimeSpan.FromMinutes(60), args); } catch { }
     }
 }
-
-internal sealed record BackgroundSession(string Sid, int ProcessId, int SessionId, string RecoveryTaskName,
-    string RecoveryJobId = "", string RecoveryVersion = "");
-
-internal sealed record BackgroundRecoveryManifest(string Version, string Sha256, long Size, string PreviousVersion,
-    string PreviousSha256, long PreviousSize, string JobId, long UptimeAtPrepareMs);
-
-internal sealed record BackgroundPreparation(bool Ready, IReadOnlyList<BackgroundSession> Sessions);
