@@ -3,14 +3,14 @@ using System.Text.Json.Nodes;
 
 namespace Raldavio.Office.Service;
 
-/// P7.21 — the publishable staging status. It is the honest progress of one plan: the state the publication layer of P7.18–20
-/// reads to tell «במתן» from «ממתין לנץ» and «נכשל», the counter and night dates of the notice (P7.22), and the check
-/// identifier of a manual check (P7.24).
+/// The publishable staging status. It is the honest progress of one plan: the state the publication layer reads to tell
+/// «במתן» from «ממתין לנץ» and «נכשל», the counter and night dates of the notice, and the check identifier of a manual
+/// check.
 ///
 /// The file changes only on a transition: `staged` → `waiting` → `install` → `swapped`/`rolled-back`/`failed`, and `blocked` to
 /// `waiting` once the window has been blocked before. A later `blocked` with no replacement version names the current
 /// deferment. The blocked series is extended by a staging night, it survives unrelated transitions so the three-night
-/// notice threshold (P7.22) counts the current deferment series, and it is reset only when a new display time is
+/// notice threshold counts the current deferment series, and it is reset only when a new display time is
 /// published — not merely when the same time remains blocked.
 internal static class UpdateStatusFile
 {
@@ -79,8 +79,8 @@ internal static class UpdateStatusFile
         {
             var path = StatusPath();
             if (path is null || !File.Exists(path)) return new List<string>();
-            var document = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path)) as System.Text.Json.Nodes.JsonObject;
-            return (document?["nightDates"] as System.Text.Json.Nodes.JsonArray)?.Select(item => item?.GetValue<string>() ?? "").Where(date => date.Length == 10).ToList()
+            var document = JsonNode.Parse(File.ReadAllText(path)) as JsonObject;
+            return (document?["nightDates"] as JsonArray)?.Select(item => item?.GetValue<string>() ?? "").Where(date => date.Length == 10).ToList()
                    ?? new List<string>();
         }
         catch
