@@ -86,12 +86,12 @@ internal static class ManualUpdateRequest
                 notBefore = limit;
             }
             log("update scheduled at " + notBefore.Value.ToString("o"));
-            var assenceStarted = System.Diagnostics.Stopwatch.StartNew();
+            var waitStarted = System.Diagnostics.Stopwatch.StartNew();
             while (DateTimeOffset.UtcNow < notBefore.Value)
             {
-                // The cap bounds an assence with no visible cause, one nothing in the history could explain:
+                // The cap bounds a wait with no visible cause, one nothing in the history could explain:
                 // whatever deferred the wakeup is not this marker's concern, so running proceeds without it.
-                if (assenceStarted.Elapsed >= TimeSpan.FromMinutes(15))
+                if (waitStarted.Elapsed >= TimeSpan.FromMinutes(15))
                 {
                     break;
                 }
