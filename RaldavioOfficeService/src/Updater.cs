@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -19,8 +18,8 @@ internal static class Updater {
 
     private static string InstallRoot {
         get {
-            var d = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            if (!string.Equals(Path.GetFileName(d), "updater", StringComparison.OrdinalIgnoreCase))
+            var directory = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (!string.Equals(Path.GetFileName(directory), "updater", StringComparison.OrdinalIgnoreCase))
                 return OfficeVersionLayout.InstalledRoot;
             return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
         }
@@ -92,23 +91,23 @@ internal static class Updater {
                 return 8;
             }
 
-            var ins = ReadInstalled(feedOverride);
-            var updateRole = ResolveRecoveryRole(ins);
+            var installed = ReadInstalled(feedOverride);
+            var updateRole = ResolveRecoveryRole(installed);
             if (updateRole == RecoveryRole.Unknown) {
                 Log("update blocked; Office role and local services do not establish a safe update path");
                 NoteWaiting(StatusVersion(), "role-unknown");
                 if (manual) UpdateStatusFile.Set("failed", StatusVersion(), checkOnly ? "check" : "install", true, consentCheckId);
                 return 8;
             }
-            var manifest = FetchVerifiedManifest(ins.Feed, ins.Version);
+            var manifest = FetchVerifiedManifest(installed.Feed, installed.Version);
             if (manifest is null) {
                 NoteWaiting(null, "manifest");
                 if (manual) UpdateStatusFile.Set("failed", null, "manifest", true, consentCheckId);
                 return 3;
             }
             var latest = Version.Parse(manifest.version);
-            if (latest <= ins.Version) {
-                Log($"up to date ({ins.Version})");
+            if (latest <= installed.Version) {
+                Log($"up to date ({installed.Version})");
                 UpdateStatusFile.Set("idle", null, null, false, consentCheckId);
                 return 0;
             }
@@ -128,13 +127,13 @@ internal static class Updater {
                 }
             }
             if (manual) UpdateStatusFile.Set("downloading", manifest.version, null, true, null);
-            var installer = Download(ins, manifest);
+            var installer = Download(installed, manifest);
             if (installer is null) {
                 NoteWaiting(manifest.version, "download");
                 if (manual) UpdateStatusFile.Set("failed", manifest.version, "download", true, null);
                 return 4;
             }
-            Log($"verified {manifest.version} (installed {ins.Version})");
+            Log($"verified {manifest.version} (installed {installed.Version})");
             if (dryRun) return 0;
             // Mirror the installed bin (service, console, tray, manifest) to
             // updater/ and hand over: the apply step patches and restarts the
@@ -179,8 +178,8 @@ internal static class Updater {
     private static void TendDatabaseLog() {
         try {
             using var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using var ops = key.OpenSubKey(@"SOFTWARE\Raldavio Office Staging");
-            if (ops?.GetValue("Role") as string != "primary") return;
+            using var office = key.OpenSubKey(@"SOFTWARE\Raldavio Office Staging");
+            if (office?.GetValue("Role") as string != "primary") return;
             PrimarySetup.TendDatabaseLog(OfficePaths.Resolve());
         } catch (Exception x) {
             Log("db log tending: " + x.GetType().Name);
@@ -432,7 +431,7 @@ internal static class Updater {
 
     private static string? StatusVersion() {
         try {
-            using var status = System.Text.Json.JsonDocument.Parse(File.ReadAllText(
+            using var status = JsonDocument.Parse(File.ReadAllText(
                 Path.Combine(OfficePaths.Resolve().RuntimeDir, "update-status.json")));
             return status.RootElement.TryGetProperty("version", out var version) ? version.GetString() : null;
         } catch { return null; }
@@ -440,7 +439,7 @@ internal static class Updater {
 
     private static bool StatusIsInstalling(string version) {
         try {
-            using var status = System.Text.Json.JsonDocument.Parse(File.ReadAllText(
+            using var status = JsonDocument.Parse(File.ReadAllText(
                 Path.Combine(OfficePaths.Resolve().RuntimeDir, "update-status.json")));
             return status.RootElement.TryGetProperty("state", out var state)
                 && state.GetString() == "installing"
@@ -837,7 +836,7 @@ internal static class Updater {
 
     public static int RegisterTask() {
         var tool = Path.Combine(AppContext.BaseDirectory, OfficeVersionLayout.ServiceExecutable("staging"));
-        var role = SafeInstalledAsWorkstation() ? "false" : "true";
+        var wakeToRun = SafeInstalledAsWorkstation() ? "false" : "true";
         var xml = $$"""
 <?xml version="1.0" encoding="UTF-16"?>
 <Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
@@ -855,7 +854,7 @@ internal static class Updater {
     <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>
     <StopIfGoingOnBatteries>false</StopIfGoingOnBatteries>
     <StartWhenAvailable>true</StartWhenAvailable>
-    <WakeToRun>{{role}}</WakeToRun>
+    <WakeToRun>{{wakeToRun}}</WakeToRun>
     <RunOnlyIfNetworkAvailable>true</RunOnlyIfNetworkAvailable>
     <ExecutionTimeLimit>PT1H</ExecutionTimeLimit>
     <Priority>7</Priority>
@@ -866,9 +865,9 @@ internal static class Updater {
         var path = Path.Combine(Path.GetTempPath(), "raldavio-office-update-task-" + Guid.NewGuid().ToString("N") + ".xml");
         try {
             File.WriteAllText(path, xml, Encoding.Unicode);
-            var r = SystemTool.Run(SystemTool.InSystemFolder("schtasks.exe"), TimeSpan.FromSeconds(60),
+            var result = SystemTool.Run(SystemTool.InSystemFolder("schtasks.exe"), TimeSpan.FromSeconds(60),
                 "/Create", "/F", "/TN", TaskName, "/XML", path);
-            if (r.Succeeded) {
+            if (result.Succeeded) {
                 // The office service may run this task.
                 UpdateTaskAccess.GrantServiceRun(TaskName, "RaldavioOffice-Staging",
                     _ => { });
@@ -879,7 +878,7 @@ internal static class Updater {
                     else UpdateTaskAccess.RevokeInteractiveRun(TaskName, _ => { });
                 } catch { }
             }
-            return r.Code;
+            return result.Code;
         } finally {
             try { File.Delete(path); } catch { }
         }
@@ -891,9 +890,9 @@ internal static class Updater {
 
     private static bool InstalledAsWorkstation() {
         using var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using var ops = key.OpenSubKey(@"SOFTWARE\Raldavio Office Staging");
-        return ops?.GetValue("Role") as string != "primary"
-            && ops?.GetValue("RolePreference") as string == "workstation";
+        using var office = key.OpenSubKey(@"SOFTWARE\Raldavio Office Staging");
+        return office?.GetValue("Role") as string != "primary"
+            && office?.GetValue("RolePreference") as string == "workstation";
     }
 
     private sealed record Installed(Version Version, string? Role, string Feed);
@@ -920,7 +919,7 @@ internal static class Updater {
             Log("manifest signature invalid");
             return null;
         }
-        var manifest = System.Text.Json.JsonSerializer.Deserialize<Manifest>(data);
+        var manifest = JsonSerializer.Deserialize<Manifest>(data);
         if (manifest is null || manifest.product != "raldavio-office-staging"
             || !Version.TryParse(manifest.version, out _) || manifest.size <= 0
             || manifest.sha256 is not { Length: 64 } || !manifest.sha256.All(Uri.IsHexDigit)) {
@@ -939,39 +938,39 @@ internal static class Updater {
             Log("installer url invalid");
             return null;
         }
-        var final_ = InstallerPath(manifest.version);
+        var installer = InstallerPath(manifest.version);
         // An installer already downloaded and verified is reused; a locked
         // file is waited out.
-        if (FileLocks.Retry(() => Matches(final_, manifest), Log) is true) {
-            WriteVerifiedMarker(final_, manifest.sha256);
-            return final_;
+        if (FileLocks.Retry(() => Matches(installer, manifest), Log) is true) {
+            WriteVerifiedMarker(installer, manifest.sha256);
+            return installer;
         }
-        var partial = final_ + ".partial";
-        var finalDrive = long.MaxValue;
+        var partial = installer + ".partial";
+        var freeSpace = long.MaxValue;
         try {
-            finalDrive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(UpdatesDir))!).AvailableFreeSpace;
+            freeSpace = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(UpdatesDir))!).AvailableFreeSpace;
         } catch (Exception x) when (x is ArgumentException or IOException or
             UnauthorizedAccessException) { }
         // A short disk is reported as a local disk-full failure.
-        if (finalDrive < manifest.size + InstallerFreeSpaceMargin)
+        if (freeSpace < manifest.size + InstallerFreeSpaceMargin)
             throw new IOException("not enough free space", unchecked((int)0x80070070));
         try {
             using (var http = Http(installed.Version))
             using (var src = http.GetStreamAsync(url).GetAwaiter().GetResult())
             using (var dst = File.Create(partial)) src.CopyTo(dst);
-            FileLocks.Retry(() => File.Move(partial, final_, overwrite: true), Log);
+            FileLocks.Retry(() => File.Move(partial, installer, overwrite: true), Log);
         } catch (Exception x) when (IsLocalFileFailure(x)) {
             TryDelete(partial);
             throw;
         }
-        var rereadable = FileLocks.Retry(() => Matches(final_, manifest), Log);
+        var rereadable = FileLocks.Retry(() => Matches(installer, manifest), Log);
         if (rereadable is true) {
-            WriteVerifiedMarker(final_, manifest.sha256);
-            return final_;
+            WriteVerifiedMarker(installer, manifest.sha256);
+            return installer;
         }
         if (rereadable is false) {
-            FileLocks.Retry(() => File.Delete(final_), Log);
-            TryDelete(final_ + ".sha256");
+            FileLocks.Retry(() => File.Delete(installer), Log);
+            TryDelete(installer + ".sha256");
         }
         Log("installer checksum mismatch");
         return null;
@@ -1222,8 +1221,8 @@ internal static class Updater {
     }
 
     private static (int Code, string Stderr) Postgres(OfficePaths paths, string tool, params string[] args) {
-        var (secrets, corrupt) = SecretVault.Open(paths.RuntimeDir);
-        foreach (var item in corrupt) Log("vault: " + item);
+        var (secrets, notes) = SecretVault.Open(paths.RuntimeDir);
+        foreach (var item in notes) Log("vault: " + item);
         var psi = new ProcessStartInfo(Path.Combine(paths.PgBin, tool))
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
         foreach (var arg in args) psi.ArgumentList.Add(arg);
