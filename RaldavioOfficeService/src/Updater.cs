@@ -120,7 +120,7 @@ internal static class Updater {
             // The main computer installs only in the night window.
             if (!dryRun && !forceInstall && updateRole == RecoveryRole.Primary) {
                 var nightHour = DateTime.Now.Hour;
-                if (nightHour is < 1 or >= 6) {
+                if (nightHour is < NightFrom or >= NightUntil) {
                     Log("main computer: deferred to the night window");
                     NoteWaiting(manifest.version, "night-window");
                     return 0;
@@ -251,7 +251,7 @@ internal static class Updater {
                 Environment.TickCount64);
             var installedClient = Path.GetFullPath(Path.Combine(
                 InstallRoot, "bin", OfficeVersionLayout.ClientExecutable("staging")));
-            var deferPastWorkingDay = !manual && UpdateStatusFile.DeferredNights() >= 3;
+            var deferPastWorkingDay = !manual && UpdateStatusFile.DeferredNights() >= UpdateStatusFile.NoticeAfterNights;
             if (!UpdateClients.CanCloseWindows(installedClient, Log) && !deferPastWorkingDay)
                 return DeferWithoutClosingWindows(manual, version);
             if (!manual) {
@@ -1253,7 +1253,7 @@ internal static class Updater {
         try {
             WindowsService.Sc(TimeSpan.FromSeconds(30), verb, name);
             var want = verb == "stop" ? "STOPPED" : "RUNNING";
-            var state = verb == "stop" ? 1 : 4;
+            var state = verb == "stop" ? ServiceStartRights.ServiceStopped : ServiceStartRights.ServiceRunning;
             for (var i = 0; i < 90; i++) {
                 if (WindowsService.State(name) == state) return true;
                 Thread.Sleep(1000);
