@@ -65,7 +65,7 @@ internal sealed class DatabaseKeeper : IDisposable
                     code == 0 ? "service-db-restarted" : "service-db-restart-failed",
                     null,
                     "database",
-                    code != 0 ? code : (int?)null
+                    code != 0 ? code : null
                 );
             }
             catch
