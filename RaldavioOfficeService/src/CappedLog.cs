@@ -31,11 +31,11 @@ internal static class CappedLog
         try
         {
             // No record counts as shipped; an unparsable one as nothing shipped.
-            string offset = file + ".sent";
+            string sentRecord = file + ".sent";
             // The .sent file holds a byte count in invariant digits. A 3,000,000-byte log whose
             // .sent reads 3000000 counts as shipped, while one reading 1000000 does not.
-            return !File.Exists(offset)
-                || long.Parse(File.ReadAllText(offset).Trim(), CultureInfo.InvariantCulture) >= length;
+            return !File.Exists(sentRecord)
+                || long.Parse(File.ReadAllText(sentRecord).Trim(), CultureInfo.InvariantCulture) >= length;
         }
         catch (Exception) { return false; }
     }

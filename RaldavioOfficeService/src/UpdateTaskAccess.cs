@@ -46,13 +46,13 @@ internal static class UpdateTaskAccess
     {
         try
         {
-            var progId = Type.GetTypeFromProgID("Schedule.Service");
-            if (progId is null)
+            var schedulerType = Type.GetTypeFromProgID("Schedule.Service");
+            if (schedulerType is null)
             {
                 return;
             }
 
-            dynamic scheduler = Activator.CreateInstance(progId)!;
+            dynamic scheduler = Activator.CreateInstance(schedulerType)!;
             scheduler.Connect();
             var slash = taskPath.LastIndexOf('\\');
             dynamic task = scheduler.GetFolder("\\" + taskPath[..slash]).GetTask(taskPath[(slash + 1)..]);
@@ -87,13 +87,13 @@ internal static class UpdateTaskAccess
     {
         try
         {
-            var progId = Type.GetTypeFromProgID("Schedule.Service");
-            if (progId is null)
+            var schedulerType = Type.GetTypeFromProgID("Schedule.Service");
+            if (schedulerType is null)
             {
                 return;
             }
 
-            dynamic scheduler = Activator.CreateInstance(progId)!;
+            dynamic scheduler = Activator.CreateInstance(schedulerType)!;
             scheduler.Connect();
             var slash = taskPath.LastIndexOf('\\');
             dynamic task = scheduler.GetFolder("\\" + taskPath[..slash]).GetTask(taskPath[(slash + 1)..]);
