@@ -58,7 +58,7 @@ internal static class Program
         }
         catch (Exception error) when (error is IOException or
             UnauthorizedAccessException or InvalidDataException or
-            System.Security.Cryptography.CryptographicException or
+            CryptographicException or
             FormatException or System.Security.SecurityException or
             InvalidOperationException or ArgumentException or
             JsonException or KeyNotFoundException or

@@ -35,7 +35,7 @@ internal static class OfficeVersionLayout
     // Locates the install root given the process's own directory: the parent
     // of an updater or recovery-support working copy, the root above
     // versions/<version>/bin, or bin's parent otherwise:
-    //   <install root>\updater\RaldavioOfficeStagingUpdater.exe
+    //   <install root>\updater\RaldavioOfficeStagingService.exe
     //   <install root>\bin\RaldavioOfficeStagingLauncher.exe
     // Any other directory is taken as the root itself.
     public static string ResolveInstallRoot(string baseDirectory)
