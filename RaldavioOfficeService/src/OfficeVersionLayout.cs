@@ -1,7 +1,6 @@
 namespace Raldavio.Office.Service;
 
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
