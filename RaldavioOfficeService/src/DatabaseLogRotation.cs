@@ -117,8 +117,7 @@ internal static class DatabaseLogRotation
         Dictionary<string, string> settings = new(StringComparer.OrdinalIgnoreCase);
         foreach (string line in configuration.Split('\n'))
         {
-            (string Key, string Value)? pair = Parse(line);
-            if (pair is (string key, string value))
+            if (Parse(line) is (string key, string value))
             {
                 // Assigning rather than adding lets a later line replace an earlier one and keeps
                 // duplicate keys from throwing.
@@ -130,10 +129,10 @@ internal static class DatabaseLogRotation
         // compare as log.
         foreach (string line in Settings)
         {
-            (string Key, string Value) = Parse(line)!.Value;
+            (string key, string value) = Parse(line)!.Value;
             // Keys and values compare ignoring case, so ON matches on. A file with
             // log_rotation_age = 1d fails here and makes Ensure append.
-            if (!settings.TryGetValue(Key, out string? set) || !string.Equals(set, Value, StringComparison.OrdinalIgnoreCase))
+            if (!settings.TryGetValue(key, out string? set) || !string.Equals(set, value, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
