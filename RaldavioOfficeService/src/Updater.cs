@@ -232,9 +232,9 @@ internal static class Updater {
                 Log("apply refused: verified installer for the current version is unavailable; current installation was not changed");
                 return 7;
             }
-            var previousDigestFile = File.ReadAllText(previousInstaller + ".sha256").Trim();
+            var previousDigest = File.ReadAllText(previousInstaller + ".sha256").Trim();
             var previousInstallerSize = new FileInfo(previousInstaller).Length;
-            if (!MatchesRecoveryCandidate(previousInstaller, previousInstallerSize, previousDigestFile))
+            if (!MatchesRecoveryCandidate(previousInstaller, previousInstallerSize, previousDigest))
                 throw new InvalidOperationException("previous installer verification failed");
             var recoveryJobId = Guid.NewGuid().ToString("N");
             UpdateBackgroundSessions.WaiveAbandonedRecoveries(InstallRoot, "staging", Log);
@@ -247,7 +247,7 @@ internal static class Updater {
             installerJob = OfficeInstallerJob.CreateFresh("staging", recoveryJobId);
             var recoveryManifest = new BackgroundRecoveryManifest(
                 version, sha256, size, installed.Version.ToString(),
-                previousDigestFile, previousInstallerSize, recoveryJobId,
+                previousDigest, previousInstallerSize, recoveryJobId,
                 Environment.TickCount64);
             var installedClient = Path.GetFullPath(Path.Combine(
                 InstallRoot, "bin", OfficeVersionLayout.ClientExecutable("staging")));
@@ -1271,14 +1271,14 @@ internal static class Updater {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         OfficePaths paths;
         try { paths = OfficePaths.Resolve(); } catch { return false; }
-        var runtime = Path.Combine(paths.RuntimeDir, "status.json");
+        var statusFile = Path.Combine(paths.RuntimeDir, "status.json");
         var watch = Stopwatch.StartNew();
         while (watch.Elapsed < timeout) {
             try {
                 using var response = http.GetAsync("http://127.0.0.1:3108/login")
                     .GetAwaiter().GetResult();
                 if (response.StatusCode == System.Net.HttpStatusCode.OK) {
-                    using var status = JsonDocument.Parse(File.ReadAllText(runtime));
+                    using var status = JsonDocument.Parse(File.ReadAllText(statusFile));
                     var started = DateTimeOffset.TryParse(
                         status.RootElement.GetProperty("startedAt").GetString(),
                         out var value);
